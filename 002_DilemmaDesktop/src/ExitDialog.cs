@@ -1,0 +1,1 @@
+using System.Windows; namespace DilemmaDesktop; public enum ExitChoice{Cancel,StopAndExit,LeaveRunning}

@@ -1,0 +1,1 @@
+namespace DilemmaDesktop.Models; public enum SettingKind{Toggle,Combo,Slider,Number,Text}
