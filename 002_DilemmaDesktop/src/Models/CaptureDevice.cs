@@ -1,0 +1,6 @@
+namespace DilemmaDesktop.Models;
+
+public sealed record CaptureDevice(int Index, string Name)
+{
+    public override string ToString() => Name;
+}

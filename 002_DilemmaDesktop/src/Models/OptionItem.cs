@@ -1,0 +1,3 @@
+namespace DilemmaDesktop.Models;
+
+public sealed record OptionItem(string Label, string Value);
