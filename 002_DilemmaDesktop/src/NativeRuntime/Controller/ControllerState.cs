@@ -10,3 +10,15 @@ namespace DilemmaDesktop.NativeRuntime.Controller;
 public enum StickAxis{X,Y}
 public enum StickSide{Left,Right}
 public enum TriggerSide{Left,Right}
+/// <summary>
+/// One pad reading: sticks run -1..1 with Y positive-up, triggers 0..1.
+/// </summary>
+public readonly record struct ControllerState(PadButton Buttons,float LX,float LY,float RX,float RY,float L2,float R2)
+{
+ public static ControllerState Neutral=>default;
+ /// <summary>
+ /// True only when every bit of a non-empty button set is down, so None is never pressed.
+ /// </summary>
+ public bool IsPressed(PadButton button)=>button!=PadButton.None&&(Buttons&button)==button;
+ public ControllerState Clamp()=>new(Buttons,Math.Clamp(LX,-1f,1f),Math.Clamp(LY,-1f,1f),Math.Clamp(RX,-1f,1f),Math.Clamp(RY,-1f,1f),Math.Clamp(L2,0f,1f),Math.Clamp(R2,0f,1f));
+}

@@ -88,7 +88,7 @@ public sealed class SyncerSettingsStore
                 {
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
-                    JsonValueKind.Number => prop.Value.TryGetInt32(out var i) ? i : prop.Value.GetDouble(),
+                    JsonValueKind.Number => prop.Value.TryGetInt32(out var i) ? (object)i : prop.Value.GetDouble(),
                     JsonValueKind.String => prop.Value.GetString(),
                     _ => merged[prop.Name]
                 };
@@ -104,7 +104,7 @@ public sealed class SyncerSettingsStore
 
     private object Normalize(string key, object? value)
     {
-        if (key == "syncer_mode")
+        if (key.Equals("syncer_mode", StringComparison.OrdinalIgnoreCase))
         {
             var mode = Convert.ToString(value)?.Trim().ToLowerInvariant();
             // "both" folds into "marc". Null, empty or any other text becomes "legacy".
