@@ -73,14 +73,14 @@ public partial class MainWindow
             // First throws if a key is missing from _leftDefinitions, so every listed key must
             // exist there.
             var definition = _leftDefinitions.First(d => d.Key == key);
-            _humanizedTimingModeHost.Children.Add(CreateSettingRow(definition, allowDelete: false));
+            _humanizedTimingModeHost.Children.Add(CreateSettingRow(definition));
         }
 
         _legacyTimingModeHost = new StackPanel();
         foreach (var key in new[] { "timing_offset", "rhythm_push", "rhythm_tempo" })
         {
             var definition = _leftDefinitions.First(d => d.Key == key);
-            _legacyTimingModeHost.Children.Add(CreateSettingRow(definition, allowDelete: false));
+            _legacyTimingModeHost.Children.Add(CreateSettingRow(definition));
         }
 
         options.Children.Add(_humanizedTimingModeHost);
@@ -90,8 +90,8 @@ public partial class MainWindow
         UpdateTimingModeSelection();
 
         options.Children.Add(CreatePanelDivider());
-        options.Children.Add(CreateSettingRow(_leftDefinitions.First(d => d.Key == "timing_incrementer"), allowDelete: false));
-        options.Children.Add(CreateSettingRow(_leftDefinitions.First(d => d.Key == "shooting_debug"), allowDelete: false));
+        options.Children.Add(CreateSettingRow(_leftDefinitions.First(d => d.Key == "timing_incrementer")));
+        options.Children.Add(CreateSettingRow(_leftDefinitions.First(d => d.Key == "shooting_debug")));
     }
 
     private void UpdateTimingModeSelection()
@@ -239,7 +239,7 @@ public partial class MainWindow
         // order.
         foreach (var definition in _leftDefinitions.Where(d => string.Equals(d.Section, "Timing Modifiers", StringComparison.OrdinalIgnoreCase)))
         {
-            advanced.Children.Add(CreateSettingRow(definition, allowDelete: false));
+            advanced.Children.Add(CreateSettingRow(definition));
         }
 
         // The host's starting visibility comes from the saved setting with no animation. Only

@@ -266,7 +266,7 @@ public partial class MainWindow
         }
     }
 
-    private async Task RefreshRemotePlayUiAsync(bool discover)
+    private async Task RefreshRemotePlayUiAsync(bool discover = false)
     {
         if (!_authenticated) return;
         _remotePlayUiBusy = true;

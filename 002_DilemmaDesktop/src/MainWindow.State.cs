@@ -43,7 +43,7 @@ public partial class MainWindow
     private int GetStateInt(string key, int fallback = 0) => _state.TryGetValue(key, out var value) ? AsInt(value, fallback) : fallback;
     private long GetStateLong(string key, long fallback = 0) => _state.TryGetValue(key, out var value) ? AsLong(value, fallback) : fallback;
 
-    private static string AsString(JsonElement v, string fallback) => v.ValueKind switch
+    private static string AsString(JsonElement v, string fallback = "") => v.ValueKind switch
     {
         JsonValueKind.String => v.GetString() ?? fallback,
         JsonValueKind.Number => v.GetRawText(),
@@ -52,7 +52,7 @@ public partial class MainWindow
         _ => fallback
     };
 
-    private static bool AsBool(JsonElement v, bool fallback) => v.ValueKind switch
+    private static bool AsBool(JsonElement v, bool fallback = false) => v.ValueKind switch
     {
         JsonValueKind.True => true,
         JsonValueKind.False => false,
@@ -71,7 +71,7 @@ public partial class MainWindow
 
     private static string GetString(JsonElement root, string key, string fallback) => root.TryGetProperty(key, out var v) ? AsString(v, fallback) : fallback;
     private static int GetInt(JsonElement root, string key, int fallback) => root.TryGetProperty(key, out var v) ? AsInt(v, fallback) : fallback;
-    private static bool GetBool(JsonElement root, string key, bool fallback) => root.TryGetProperty(key, out var v) ? AsBool(v, fallback) : fallback;
+    private static bool GetBool(JsonElement root, string key, bool fallback = false) => root.TryGetProperty(key, out var v) ? AsBool(v, fallback) : fallback;
 
     private static void SelectComboByTag(ComboBox combo, string tag)
     {

@@ -72,7 +72,7 @@ public partial class MainWindow
         if (string.Equals(tag, "none", StringComparison.OrdinalIgnoreCase))
         {
             ApplyPreviewModeUi("none");
-            await SaveSettingAsync("preview_mode", "none", notifyOnError: true);
+            await SaveSettingAsync("preview_mode", "none", immediate: true);
             AppendUiLog("Capture preview disabled.");
             return;
         }
@@ -91,7 +91,7 @@ public partial class MainWindow
         UiSettingsStore.Save(_uiSettings);
 
         ApplyPreviewModeUi("show_pc");
-        await SaveSettingAsync("preview_mode", "show_pc", notifyOnError: true);
+        await SaveSettingAsync("preview_mode", "show_pc", immediate: true);
         AppendUiLog($"Capture preview set to {selectedRate} FPS.");
     }
 
@@ -107,7 +107,7 @@ public partial class MainWindow
         }
 
         ApplyPreviewModeUi("show_pc");
-        await SaveSettingAsync("preview_mode", "show_pc", notifyOnError: true);
+        await SaveSettingAsync("preview_mode", "show_pc", immediate: true);
         AppendUiLog("Legacy Fuser preview setting migrated to the standard Dilemma preview.");
     }
 

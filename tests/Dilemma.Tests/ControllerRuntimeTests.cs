@@ -249,7 +249,7 @@ public sealed class ControllerRuntimeTests
         {
             var saved = new SyncerSettingsStore(dir).Save(new Dictionary<string, object>
             {
-                ["SYNCER_MODE"] = " Both ",
+                ["syncer_mode"] = " Both ",
                 ["syncer_marc_disc_limit"] = "1500",
                 ["syncer_legacy_ceiling"] = "oops",
                 ["syncer_marc_auto"] = "off",

@@ -6,11 +6,6 @@ using OpenCvSharp;
 
 namespace DilemmaDesktop.Services;
 
-public sealed record AudioDeviceInfo(string Id, string Name)
-{
-    public override string ToString() => Name;
-}
-
 /// <summary>
 /// Writes brushes into the application-wide resource dictionary, so it needs Application.Current to
 /// exist. The brushes are replaced outright rather than edited.

@@ -104,7 +104,7 @@ public sealed class SyncerSettingsStore
 
     private object Normalize(string key, object? value)
     {
-        if (key.Equals("syncer_mode", StringComparison.OrdinalIgnoreCase))
+        if (key == "syncer_mode")
         {
             var mode = Convert.ToString(value)?.Trim().ToLowerInvariant();
             // "both" folds into "marc". Null, empty or any other text becomes "legacy".
