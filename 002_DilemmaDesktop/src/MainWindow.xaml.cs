@@ -1107,7 +1107,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            AppendUiLog("Setting save failed: " + ex.Message);
+            QueueUiLog("Setting save failed: " + ex.Message);
         }
     }
 
