@@ -22,14 +22,10 @@ public partial class MainWindow
     private const string WorkoutsSection = "Workouts";
 
     /// <summary>
-    /// The workouts the runtime runs while workout_active names one; "none" runs none.
+    /// The workouts that workout_active can name; "none" runs none. The first commit names no
+    /// workout, so none is listed.
     /// </summary>
-    private static readonly (string Id, string Label)[] SupportedWorkouts =
-    {
-        ("treadmill", "Treadmill"),
-        ("bench_press", "Bench Press"),
-        ("squats", "Squats")
-    };
+    private static readonly (string Id, string Label)[] SupportedWorkouts = [];
 
     private readonly UiSettings _uiSettings = UiSettingsStore.Load();
     private readonly NativeRuntimeApi _api;
@@ -161,7 +157,8 @@ public partial class MainWindow
         _api.SetPreviewRefreshRate(_uiSettings.ClipEnabled ? Math.Max(_previewRefreshRate, _uiSettings.ClipFps) : _previewRefreshRate);
         _api.SetRawClipEnabled(_uiSettings.ClipEnabled && !_uiSettings.ClipIncludeOverlays);
 
-        // The session opens with the first settings load; until then the settings timer retries it.
+        // This DispatcherTimer constructor also starts the timer. The session opens with the first
+        // settings load; until then the settings timer retries it.
         _statusTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, async (_, _) => await RefreshStatusAsync(), Dispatcher);
         _settingsTimer = new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Background, async (_, _) =>
         {
@@ -490,12 +487,10 @@ public partial class MainWindow
 
     private void UpdateWorkoutButtons()
     {
-        // A workout runs inside the runtime, so the buttons work only while it runs.
         foreach (var (id, button) in _workoutButtons)
         {
             var active = string.Equals(id, _activeWorkout, StringComparison.OrdinalIgnoreCase);
             button.Content = active ? "■ Stop" : "▶ Start";
-            button.IsEnabled = _runtimeRunning;
             button.SetResourceReference(Control.ForegroundProperty, active ? "DangerBrush" : "SuccessBrush");
         }
     }
@@ -508,11 +503,9 @@ public partial class MainWindow
         }
 
         // Clicking the running workout stops it; any other starts it in place of the running one.
-        var next = string.Equals(id, _activeWorkout, StringComparison.OrdinalIgnoreCase) ? "none" : id;
-        _activeWorkout = next;
+        _activeWorkout = string.Equals(id, _activeWorkout, StringComparison.OrdinalIgnoreCase) ? "none" : id;
         UpdateWorkoutButtons();
-        await SaveSettingAsync("workout_active", next, immediate: true);
-        AppendUiLog(next == "none" ? "Workout stopped." : $"Workout started: {SupportedWorkouts.First(w => w.Id == next).Label}.");
+        await SaveSettingAsync("workout_active", _activeWorkout, immediate: true);
     }
 
     /// <summary>

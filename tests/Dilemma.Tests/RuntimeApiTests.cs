@@ -75,7 +75,7 @@ public sealed class RuntimeApiTests : IDisposable
             ["quick_stop_button"] = "L1"
         }));
         var pad = new FakePad { State = new ControllerState(PadButton.L1, 1f, 0f, 0f, 0f, 0f, 0f) };
-        var output = new VirtualControllerOutput();
+        var output = new StandInOutput("Virtual Controller");
         using var loop = new RuntimeLoop(pad, output, null, null, settings, _ => { });
 
         loop.Step(null);
@@ -92,7 +92,7 @@ public sealed class RuntimeApiTests : IDisposable
     {
         var settings = new LoopSettings(new RuntimeSettingsStore(_data).Flat());
         var pad = new FakePad { State = new ControllerState(PadButton.Square, 0f, 0f, 0f, 0f, 0f, 0f) };
-        var output = new VirtualControllerOutput();
+        var output = new StandInOutput("Virtual Controller");
         using var loop = new RuntimeLoop(pad, output, null, null, settings, _ => { });
         var meter = new DetectionBox(true, 10, 10, 8, 80);
 
@@ -116,7 +116,6 @@ public sealed class RuntimeApiTests : IDisposable
             Assert.Equal("marc", root.GetProperty("mode").GetString());
             Assert.False(root.GetProperty("game").GetProperty("active").GetBoolean());
             Assert.False(root.GetProperty("marc").GetProperty("locked").GetBoolean());
-            Assert.Equal(10.5, root.GetProperty("marc").GetProperty("effective_delay_ms").GetDouble());
         }
         using (var status = await api.GetSyncerStatusAsync())
             Assert.Equal("waiting_for_game", status.RootElement.GetProperty("phase").GetString());

@@ -89,7 +89,7 @@ public sealed class ServicesTests : UserFolderTest
         RemotePlayPcmBus.AudioDecoded += onAudio;
         try
         {
-            Assert.True(service.IsHostAvailable(root));
+            Assert.True(service.IsEngineAvailable(root));
             await service.EnsureHostRunningAsync(root);
             await service.DiscoverPlayStationAsync();
             var console = Assert.Single(service.KnownConsoles);

@@ -2,8 +2,8 @@ namespace DilemmaDesktop.Models;
 
 /// <summary>
 /// Every runtime setting the window shows and the runtime reads. Sections are the headings that
-/// ResetScopeForSection maps (the reset scopes), plus "Titan" for the Titan Two panel. Timing values
-/// are meter fill percentages; rhythm tempos are seconds (the window shows them times 100).
+/// ResetScopeForSection maps (the reset scopes). Timing values are meter fill percentages; rhythm
+/// tempos are seconds (the window shows them times 100).
 /// </summary>
 public static class SettingCatalog
 {
@@ -18,7 +18,7 @@ public static class SettingCatalog
         new("timing_offset", "Timing Offset", "Timing", SettingKind.Slider, 90, 50, 100, 1, Tooltip: "Legacy: the meter fill (percent) at which a regular shot is released."),
         new("rhythm_push", "Rhythm Timing", "Timing", SettingKind.Slider, 86, 50, 100, 1, Tooltip: "Legacy: the meter fill (percent) at which a rhythm shot is completed."),
         new("rhythm_tempo", "Rhythm Tempo", "Timing", SettingKind.Slider, 0.2, 0, 1.5, 0.001, Tooltip: "Legacy: seconds between the two flicks of a rhythm shot."),
-        new("timing_incrementer", "Timing Incrementer", "Timing", SettingKind.Toggle, false, Tooltip: "While running, D-pad Up / Down raise or lower the active timing by one."),
+        new("timing_incrementer", "Timing Incrementer", "Timing", SettingKind.Toggle, false),
         new("shooting_debug", "Shooting Debug", "Timing", SettingKind.Toggle, false, Tooltip: "Log the meter fill and the threshold of every completed shot."),
         new("l2_stick_modifier", "L2 + Stick", "Timing Modifiers", SettingKind.Combo, "post_move", Options: Options(("Post Move", "post_move"), ("No Dip", "no_dip")), Tooltip: "The modifier applied when L2 / LT is held during a shot."),
         new("post_offset", "Post Move Offset", "Timing Modifiers", SettingKind.Slider, 0, -20, 20, 1, Tooltip: "Added to the timing of Right Stick shots taken with L2 / LT held."),
@@ -51,7 +51,6 @@ public static class SettingCatalog
         new("syncer_marc_buffer_enabled", "Buffer", "Syncer", SettingKind.Toggle, true),
         new("syncer_marc_auto", "Auto", "Syncer", SettingKind.Toggle, true),
         new("syncer_marc_size_disc", "Size Discard", "Syncer", SettingKind.Toggle, true),
-        new("titan_output_protocol", "Output Protocol", "Titan", SettingKind.Combo, "auto", Options: Options(("Auto", "auto"), ("PS5", "ps5"), ("PS4", "ps4"), ("Xbox", "xbox"))),
     };
 
     private static IReadOnlyList<OptionItem> Options(params (string Label, string Value)[] items) => items.Select(i => new OptionItem(i.Label, i.Value)).ToArray();

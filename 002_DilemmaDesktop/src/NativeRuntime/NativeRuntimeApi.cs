@@ -5,7 +5,6 @@ using DilemmaDesktop.Models;
 using DilemmaDesktop.NativeRuntime.Capture;
 using DilemmaDesktop.NativeRuntime.Controller;
 using DilemmaDesktop.NativeRuntime.Input;
-using DilemmaDesktop.NativeRuntime.Pointer;
 using DilemmaDesktop.NativeRuntime.Preview;
 using DilemmaDesktop.NativeRuntime.Runtime;
 using DilemmaDesktop.NativeRuntime.Settings;
@@ -48,7 +47,7 @@ public sealed class NativeRuntimeApi : IDisposable
         catch (IOException)
         {
         }
-        _syncer = new SyncerWorker(_settings.Syncer, Log);
+        _syncer = new SyncerWorker(Log);
     }
 
     public string ProjectRoot { get; }
@@ -123,11 +122,11 @@ public sealed class NativeRuntimeApi : IDisposable
                 pad = PhysicalControllerFactory.Open(mode == "remote_play" ? Text(flat, "remote_play_controller_name", string.Empty) : string.Empty, Log);
                 output = mode switch
                 {
-                    "titan2" => new TitanTwoOutput(Text(flat, "titan_output_protocol", "auto")),
-                    "makcu_ps5" => new MakcuOutput(xbox: false),
-                    "makcu_xbox" => new MakcuOutput(xbox: true),
+                    "titan2" => new StandInOutput("Titan Two"),
+                    "makcu_ps5" => new StandInOutput("MAKCU (PS5)"),
+                    "makcu_xbox" => new StandInOutput("MAKCU (Xbox)"),
                     "remote_play" => new RemotePlayControllerPort((int)Number(flat, "remote_play_controller_port", 29743)),
-                    _ => new VirtualControllerOutput()
+                    _ => new StandInOutput("Virtual Controller")
                 };
             }
             catch
@@ -146,7 +145,7 @@ public sealed class NativeRuntimeApi : IDisposable
             {
                 Log("Preview unavailable: " + ex.Message);
             }
-            _loop = new RuntimeLoop(pad, output, capture, preview, new LoopSettings(flat), Log, SaveFromLoop);
+            _loop = new RuntimeLoop(pad, output, capture, preview, new LoopSettings(flat), Log);
             _loop.SetRawClipEnabled(_rawClip);
             _mode = mode;
             if (IsOn(flat, "controller_hiding"))
@@ -229,11 +228,6 @@ public sealed class NativeRuntimeApi : IDisposable
         var status = _loop?.Status(_mode) ?? new RuntimeStatus(false, Text(_settings.Flat(), "setup_mode", "virtual_controller"), string.Empty, 0, 0, 0, 0);
         return JsonSerializer.SerializeToDocument(status, StatusJson);
     }
-
-    /// <summary>
-    /// Called on the controller thread (Timing Incrementer), so it takes only the store's lock.
-    /// </summary>
-    private JsonObject SaveFromLoop(IReadOnlyDictionary<string, object?> patch) => _settings.Save(patch);
 
     private ICaptureSource? OpenCapture(JsonObject flat)
     {

@@ -25,7 +25,6 @@ internal sealed class RuntimeLoop : IDisposable
     private readonly IControllerOutput _output;
     private readonly ICaptureSource? _capture;
     private readonly Action<string> _log;
-    private readonly Func<IReadOnlyDictionary<string, object?>, JsonObject>? _save;
     private readonly ControllerBridge _bridge = new();
     private readonly QuickStopManager _quickStop;
     private readonly RhythmSequenceManager _rhythm;
@@ -40,15 +39,13 @@ internal sealed class RuntimeLoop : IDisposable
     private ShotKind _shot;
     private long _shotStart;
     private bool _shotCompleted;
-    private ShotKind _lastCompleted = ShotKind.Square;
-    private PadButton _previousButtons;
     private bool _padLost;
     private string? _lastError;
     private long _framesCaptured;
     private long _framesDetected;
     private double _captureFps;
 
-    internal RuntimeLoop(IPhysicalController pad, IControllerOutput output, ICaptureSource? capture, PreviewWorker? preview, LoopSettings settings, Action<string> log, Func<IReadOnlyDictionary<string, object?>, JsonObject>? save = null)
+    internal RuntimeLoop(IPhysicalController pad, IControllerOutput output, ICaptureSource? capture, PreviewWorker? preview, LoopSettings settings, Action<string> log)
     {
         _pad = pad;
         _output = output;
@@ -56,7 +53,6 @@ internal sealed class RuntimeLoop : IDisposable
         Preview = preview;
         _settings = settings;
         _log = log;
-        _save = save;
         _quickStop = new QuickStopManager(_bridge, log);
         _rhythm = new RhythmSequenceManager(_bridge, _quickStop);
     }
@@ -131,9 +127,6 @@ internal sealed class RuntimeLoop : IDisposable
         if (blocked != PadButton.None)
             output = output with { Buttons = output.Buttons & ~blocked };
         _output.Send(output);
-        if (settings.Flag("timing_incrementer"))
-            NudgeTiming(settings, physical.Buttons);
-        _previousButtons = physical.Buttons;
         lock (_statesGate)
         {
             _lastPhysical = physical;
@@ -173,7 +166,6 @@ internal sealed class RuntimeLoop : IDisposable
             return;
 
         _shotCompleted = true;
-        _lastCompleted = kind;
         var meter = settings.Text("meter_type");
         var tempo = settings.Number(settings.Humanized ? "humanized_rhythm_tempo" : "rhythm_tempo");
         switch (kind)
@@ -211,22 +203,6 @@ internal sealed class RuntimeLoop : IDisposable
         if (pad.IsPressed(PadButton.Square) || _quickStop.ShootingActive)
             return ShotKind.Square;
         return stickPulled ? ShotKind.Stick : ShotKind.None;
-    }
-
-    /// <summary>
-    /// Timing Incrementer: a D-pad Up or Down press raises or lowers the timing of the last
-    /// completed shot kind by one and saves it.
-    /// </summary>
-    private void NudgeTiming(LoopSettings settings, PadButton buttons)
-    {
-        var pressed = buttons & ~_previousButtons;
-        var step = (pressed & PadButton.DpadUp) != 0 ? 1 : (pressed & PadButton.DpadDown) != 0 ? -1 : 0;
-        if (step == 0 || _save is null || _shot != ShotKind.None)
-            return;
-        var key = settings.TimingKey(_lastCompleted);
-        var value = Math.Clamp(settings.Number(key) + step, 50, 100);
-        Apply(new LoopSettings(_save(new Dictionary<string, object?> { [key] = value })));
-        _log($"[Timing] {key} = {value:0}");
     }
 
     private void RunController()

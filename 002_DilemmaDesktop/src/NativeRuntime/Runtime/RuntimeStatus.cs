@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using DilemmaDesktop.NativeRuntime.Capture;
 using DilemmaDesktop.NativeRuntime.Detection;
 using DilemmaDesktop.NativeRuntime.Input;
-using DilemmaDesktop.NativeRuntime.Pointer;
 using DilemmaDesktop.NativeRuntime.Preview;
 using OpenCvSharp;
 

@@ -17,16 +17,15 @@ public sealed class RuntimeSettingsStore
     private readonly string _path;
     private readonly object _gate = new();
     private readonly JsonObject _root;
+    private readonly SyncerSettingsStore _syncer;
 
     public RuntimeSettingsStore(string dataDirectory)
     {
         Directory.CreateDirectory(dataDirectory);
         _path = Path.Combine(dataDirectory, "runtime_settings.json");
-        Syncer = new SyncerSettingsStore(dataDirectory);
+        _syncer = new SyncerSettingsStore(dataDirectory);
         _root = Load();
     }
-
-    public SyncerSettingsStore Syncer { get; }
 
     public int ActiveBuild
     {
@@ -46,7 +45,7 @@ public sealed class RuntimeSettingsStore
                 flat[definition.Key] = Build(build)[definition.Key]?.DeepClone() ?? JsonSerializer.SerializeToNode(definition.Default);
             foreach (var (key, value) in Global())
                 flat[key] = value?.DeepClone();
-            foreach (var (key, value) in Syncer.Snapshot())
+            foreach (var (key, value) in _syncer.Snapshot())
                 flat[key] = JsonSerializer.SerializeToNode(value);
             flat["build_number"] = build;
             return flat;
@@ -76,7 +75,7 @@ public sealed class RuntimeSettingsStore
                     Global()[key] = JsonSerializer.SerializeToNode(value);
             }
             if (syncerPatch.Count > 0)
-                Syncer.Save(syncerPatch);
+                _syncer.Save(syncerPatch);
             Persist();
             return Flat();
         }
@@ -104,7 +103,7 @@ public sealed class RuntimeSettingsStore
         lock (_gate)
         {
             if (section == "Syncer")
-                Syncer.Reset();
+                _syncer.Reset();
             var build = Build(ClampBuild(buildNumber ?? ActiveBuild));
             foreach (var definition in SettingCatalog.All.Where(d => d.Section == section))
                 build.Remove(definition.Key);

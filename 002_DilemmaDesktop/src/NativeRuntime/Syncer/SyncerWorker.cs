@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Text.Json.Nodes;
-using DilemmaDesktop.NativeRuntime.Settings;
 
 namespace DilemmaDesktop.NativeRuntime.Syncer;
 
@@ -14,21 +13,18 @@ internal sealed class SyncerWorker : IDisposable
 {
     private const string Filter = "udp and !loopback";
     private static readonly double GameTimeoutSeconds = 2.0;
-    private readonly SyncerSettingsStore _settings;
     private readonly Action<string> _log;
     private readonly object _gate = new();
     private WinDivertHandle? _handle;
     private Thread? _thread;
     private string _mode = "legacy";
     private string? _error;
-    private long _packets;
     private long _lastPacket;
     private double? _avgInMs;
     private string? _gameIp;
 
-    public SyncerWorker(SyncerSettingsStore settings, Action<string> log)
+    public SyncerWorker(Action<string> log)
     {
-        _settings = settings;
         _log = log;
     }
 
@@ -47,7 +43,6 @@ internal sealed class SyncerWorker : IDisposable
         {
             _mode = (mode ?? string.Empty).Trim().ToLowerInvariant() is "marc" or "both" or "v2" ? "marc" : "legacy";
             _error = null;
-            _packets = 0;
             _lastPacket = 0;
             _avgInMs = null;
             _gameIp = null;
@@ -90,15 +85,12 @@ internal sealed class SyncerWorker : IDisposable
         {
             var running = _handle is not null;
             var gameActive = running && _lastPacket != 0 && Stopwatch.GetElapsedTime(_lastPacket).TotalSeconds < GameTimeoutSeconds;
-            var settings = _settings.Snapshot();
-            var delay = _mode == "marc" && settings["syncer_marc_delay_enabled"] is true ? Convert.ToDouble(settings["syncer_marc_delay_ms"]) : 0.0;
             return new JsonObject
             {
                 ["running"] = running,
                 ["mode"] = _mode,
                 ["phase"] = _error is not null ? "error" : !running ? "stopped" : gameActive ? "active" : "waiting_for_game",
                 ["error"] = _error,
-                ["packets"] = _packets,
                 ["game"] = new JsonObject
                 {
                     ["active"] = gameActive,
@@ -122,7 +114,7 @@ internal sealed class SyncerWorker : IDisposable
                     ["jitter_ms"] = null,
                     ["avg_ms"] = null,
                     ["buffer_depth"] = 0,
-                    ["effective_delay_ms"] = delay
+                    ["effective_delay_ms"] = null
                 }
             };
         }
@@ -162,7 +154,6 @@ internal sealed class SyncerWorker : IDisposable
                     _avgInMs = _avgInMs is { } avg ? avg + (gapMs - avg) * 0.1 : gapMs;
                 }
                 _lastPacket = now;
-                _packets++;
                 _gameIp = new IPAddress(buffer.AsSpan(12, 4)).ToString();
             }
         }
