@@ -4,6 +4,7 @@ using DilemmaDesktop.NativeRuntime.Controller;
 using DilemmaDesktop.NativeRuntime.Detection;
 using DilemmaDesktop.NativeRuntime.Runtime;
 using DilemmaDesktop.NativeRuntime.Settings;
+using DilemmaDesktop.NativeRuntime.Syncer;
 using Xunit;
 
 namespace Dilemma.Tests;
@@ -104,23 +105,106 @@ public sealed class RuntimeApiTests : IDisposable
         Assert.True(loop.States.Physical.IsPressed(PadButton.Square));
     }
 
+    /// <summary>
+    /// A UDP packet between this PC (192.0.2.10) and the game (203.0.113.7).
+    /// </summary>
+    private static byte[] GamePacket(bool outbound, int length = 60)
+    {
+        var packet = new byte[length];
+        packet[0] = 0x45;
+        byte[] game = [203, 0, 113, 7], local = [192, 0, 2, 10];
+        (outbound ? local : game).CopyTo(packet, 12);
+        (outbound ? game : local).CopyTo(packet, 16);
+        return packet;
+    }
+
+    private static async Task<JsonElement> SyncerStatus(NativeRuntimeApi api)
+    {
+        using var document = await api.GetSyncerStatusAsync();
+        return document.RootElement.Clone();
+    }
+
+    private static List<WinDivertSentPacket> SentOutboundSince(long start)
+        => WinDivertWire.Sent.Where(p => p.Address.Outbound && p.Timestamp >= start).ToList();
+
+    private static double Ms(long from, long to) => (to - from) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+
     [Fact]
-    public async Task Syncer_starts_reports_no_game_and_stops()
+    public async Task Dynamic_syncer_detects_a_desync_and_spaces_outbound_packets_by_the_minimum_gap()
     {
         using var api = new NativeRuntimeApi(_data, _data);
+        (await api.SaveSettingsAsync(new Dictionary<string, object?> { ["syncer_legacy_min_gap_ms"] = 20 })).Dispose();
+        var start = System.Diagnostics.Stopwatch.GetTimestamp();
+        (await api.SyncerStartAsync("legacy")).Dispose();
 
-        using (var started = await api.SyncerStartAsync("marc"))
+        // The game sends every 16 ms and this PC every 8 ms: Out Δ is -8 ms, inside 3..12.
+        for (var i = 0; i < 10; i++)
         {
-            var root = started.RootElement;
-            Assert.True(root.GetProperty("running").GetBoolean());
-            Assert.Equal("marc", root.GetProperty("mode").GetString());
-            Assert.False(root.GetProperty("game").GetProperty("active").GetBoolean());
-            Assert.False(root.GetProperty("marc").GetProperty("locked").GetBoolean());
+            WinDivertWire.Put(GamePacket(outbound: false), false);
+            WinDivertWire.Put(GamePacket(outbound: true), true);
+            Thread.Sleep(8);
+            WinDivertWire.Put(GamePacket(outbound: true), true);
+            Thread.Sleep(8);
         }
-        using (var status = await api.GetSyncerStatusAsync())
-            Assert.Equal("waiting_for_game", status.RootElement.GetProperty("phase").GetString());
+        var status = await SyncerStatus(api);
+        Assert.True(status.GetProperty("game").GetProperty("active").GetBoolean());
+        Assert.Equal("203.0.113.7", status.GetProperty("game").GetProperty("ip").GetString());
+        Assert.Equal(1, status.GetProperty("game").GetProperty("players").GetInt32());
+        var legacy = status.GetProperty("legacy");
+        Assert.True(legacy.GetProperty("desync").GetBoolean());
+        Assert.True(legacy.GetProperty("shaping").GetBoolean());
+        Assert.InRange(legacy.GetProperty("out_delta_ms").GetDouble(), -12, -3);
+
+        var deadline = DateTime.UtcNow.AddSeconds(3);
+        while (SentOutboundSince(start).Count < 20 && DateTime.UtcNow < deadline)
+            Thread.Sleep(20);
+        var sent = SentOutboundSince(start);
+        Assert.Equal(20, sent.Count);
+        // Once shaping holds the queue, each packet leaves at least 20 ms after the one before.
+        for (var i = sent.Count - 10; i < sent.Count; i++)
+            Assert.True(Ms(sent[i - 1].Timestamp, sent[i].Timestamp) >= 20);
+
         using var stopped = await api.SyncerStopAsync();
         Assert.False(stopped.RootElement.GetProperty("running").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Auto_delay_syncer_locks_and_holds_outbound_packets_for_the_effective_delay()
+    {
+        using var api = new NativeRuntimeApi(_data, _data);
+        (await api.SaveSettingsAsync(new Dictionary<string, object?>
+        {
+            ["syncer_use_advanced_options"] = true,
+            ["syncer_marc_tick_ms"] = 20,
+            ["syncer_marc_delay_ms"] = 15,
+            ["syncer_marc_auto"] = false
+        })).Dispose();
+        (await api.SyncerStartAsync("marc")).Dispose();
+
+        for (var i = 0; i < 25; i++)
+        {
+            WinDivertWire.Put(GamePacket(outbound: false), false);
+            Thread.Sleep(20);
+        }
+        var marc = (await SyncerStatus(api)).GetProperty("marc");
+        Assert.True(marc.GetProperty("locked").GetBoolean());
+        Assert.Equal(15, marc.GetProperty("effective_delay_ms").GetDouble());
+
+        var put = System.Diagnostics.Stopwatch.GetTimestamp();
+        WinDivertWire.Put(GamePacket(outbound: false), false);
+        WinDivertWire.Put(GamePacket(outbound: true), true);
+        // Longer than the Discard Limit of 1200 bytes: not held.
+        WinDivertWire.Put(GamePacket(outbound: true, length: 1300), true);
+        var deadline = DateTime.UtcNow.AddSeconds(2);
+        while (SentOutboundSince(put).Count < 2 && DateTime.UtcNow < deadline)
+            Thread.Sleep(5);
+        var sent = SentOutboundSince(put);
+        Assert.Equal([1300, 60], sent.Select(p => p.Packet.Length));
+        Assert.InRange(Ms(put, sent[1].Timestamp), 15, 200);
+
+        using var stopped = await api.SyncerStopAsync();
+        Assert.False(stopped.RootElement.GetProperty("running").GetBoolean());
+        Assert.True(stopped.RootElement.GetProperty("marc").GetProperty("avg_ms").GetDouble() > 0);
     }
 
     [Fact]

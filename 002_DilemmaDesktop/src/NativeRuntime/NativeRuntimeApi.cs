@@ -47,7 +47,7 @@ public sealed class NativeRuntimeApi : IDisposable
         catch (IOException)
         {
         }
-        _syncer = new SyncerWorker(Log);
+        _syncer = new SyncerWorker(_settings.Syncer, Log);
     }
 
     public string ProjectRoot { get; }

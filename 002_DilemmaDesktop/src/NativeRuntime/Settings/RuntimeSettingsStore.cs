@@ -32,6 +32,9 @@ public sealed class RuntimeSettingsStore
         get { lock (_gate) return ClampBuild(_root["build_number"]?.GetValue<int>() ?? 1); }
     }
 
+    /// <summary>The syncer's settings, which the syncer worker reads when it starts.</summary>
+    public SyncerSettingsStore Syncer => _syncer;
+
     public static bool IsBuildKey(string key) => !SyncerSettingsStore.IsSyncerKey(key) && SettingCatalog.All.Any(d => d.Key == key);
 
     /// <summary>The active build's values (defaults filled in), the global keys, the syncer keys and build_number.</summary>
