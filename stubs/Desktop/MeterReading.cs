@@ -1,7 +1,10 @@
 // Stand-in for the shot-meter recognition (no served package reads the game's meter): a plain
-// colour-threshold reading. The pixels near the configured meter colour (White: every channel
-// bright) form the DetectionBox; the meter is a bar that fills along its long side, so the fill is
-// that side over the full bar length, taken as FullAspect times the bar's thickness.
+// colour-threshold reading. It searches the frame from the row PreviewWorker shifts the box by
+// (240 px for meter_position feet, 160 px for head) down, and the box it gives is relative to that
+// region. The largest connected patch of pixels near the configured meter colour (White: every
+// channel bright) is the meter, its DetectionBox. The bar stands upright and fills upward: its
+// width is its thickness and its height its length, so the fill is the height over the full bar
+// length, taken as FullAspect times the width.
 using OpenCvSharp;
 
 namespace DilemmaDesktop.NativeRuntime.Detection;
@@ -20,7 +23,7 @@ public static partial class MeterDetector
     private static double FullAspect(string meter) => meter.Trim().StartsWith("arrow", StringComparison.OrdinalIgnoreCase) ? 6.0 : 10.0;
 
     /// <summary>
-    /// BGR centre of each meter colour.
+    /// BGR centre of each meter colour; White is every channel at 255.
     /// </summary>
     private static Scalar Centre(string color) => color.Trim().ToLowerInvariant() switch
     {
@@ -33,29 +36,40 @@ public static partial class MeterDetector
     };
 
     /// <summary>
-    /// profile "wide" accepts colours further from the centre (capture cards that wash colour out).
-    /// Fewer than MinPixels matching pixels is no meter.
+    /// The fill of an upright bar found as box: its height over the full bar length.
     /// </summary>
-    public static MeterReading Read(Mat frame, string color, string profile, string meter)
+    public static double Fill(DetectionBox box, string meter) => Math.Clamp(box.Height / (Math.Max(1, box.Width) * FullAspect(meter)), 0, 1);
+
+    /// <summary>
+    /// profile "wide" accepts colours further from the centre (capture cards that wash colour out).
+    /// A largest patch of fewer than MinPixels pixels is no meter.
+    /// </summary>
+    public static MeterReading Read(Mat frame, string color, string profile, string meter, string meterPosition)
     {
         const int MinPixels = 12;
-        using var mask = new Mat();
-        if (string.Equals(color.Trim(), "White", StringComparison.OrdinalIgnoreCase))
-            Cv2.InRange(frame, new Scalar(215, 215, 215), new Scalar(255, 255, 255), mask);
-        else
-        {
-            var tolerance = string.Equals(profile, "wide", StringComparison.OrdinalIgnoreCase) ? 70 : 40;
-            var c = Centre(color);
-            Cv2.InRange(frame, new Scalar(c.Val0 - tolerance, c.Val1 - tolerance, c.Val2 - tolerance), new Scalar(c.Val0 + tolerance, c.Val1 + tolerance, c.Val2 + tolerance), mask);
-        }
-        if (Cv2.CountNonZero(mask) < MinPixels)
+        var top = meterPosition.Equals("head", StringComparison.OrdinalIgnoreCase) ? 160 : 240;
+        if (frame.Rows <= top)
             return new MeterReading(default, 0);
-        using var points = new Mat();
-        Cv2.FindNonZero(mask, points);
-        var rect = Cv2.BoundingRect(points);
-        var thickness = Math.Max(1, Math.Min(rect.Width, rect.Height));
-        var length = Math.Max(rect.Width, rect.Height);
-        var fill = Math.Clamp(length / (thickness * FullAspect(meter)), 0, 1);
-        return new MeterReading(new DetectionBox(true, rect.X, rect.Y, rect.Width, rect.Height), fill);
+        using var region = new Mat(frame, new Rect(0, top, frame.Cols, frame.Rows - top));
+        using var mask = new Mat();
+        var tolerance = string.Equals(profile, "wide", StringComparison.OrdinalIgnoreCase) ? 70 : 40;
+        var c = Centre(color);
+        Cv2.InRange(region, new Scalar(c.Val0 - tolerance, c.Val1 - tolerance, c.Val2 - tolerance), new Scalar(c.Val0 + tolerance, c.Val1 + tolerance, c.Val2 + tolerance), mask);
+        using var labels = new Mat();
+        using var stats = new Mat();
+        using var centroids = new Mat();
+        var count = Cv2.ConnectedComponentsWithStats(mask, labels, stats, centroids);
+        // Label 0 is the background.
+        var (bar, area) = (0, 0);
+        for (var label = 1; label < count; label++)
+        {
+            if (stats.At<int>(label, (int)ConnectedComponentsTypes.Area) > area)
+                (bar, area) = (label, stats.At<int>(label, (int)ConnectedComponentsTypes.Area));
+        }
+        if (area < MinPixels)
+            return new MeterReading(default, 0);
+        var box = new DetectionBox(true, stats.At<int>(bar, (int)ConnectedComponentsTypes.Left), stats.At<int>(bar, (int)ConnectedComponentsTypes.Top),
+            stats.At<int>(bar, (int)ConnectedComponentsTypes.Width), stats.At<int>(bar, (int)ConnectedComponentsTypes.Height));
+        return new MeterReading(box, Fill(box, meter));
     }
 }

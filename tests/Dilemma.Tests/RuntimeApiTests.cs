@@ -96,6 +96,11 @@ public sealed class RuntimeApiTests : IDisposable
         var output = new StandInOutput("Virtual Controller");
         using var loop = new RuntimeLoop(pad, output, null, null, settings, _ => { });
         var meter = new DetectionBox(true, 10, 10, 8, 80);
+        // The bar stands upright: 2 px at the start of a meter 20 px thick is a small fill.
+        var start = new DetectionBox(true, 10, 198, 20, 2);
+
+        loop.Step(new MeterReading(start, MeterDetector.Fill(start, "straight")));
+        Assert.True(output.LastState.IsPressed(PadButton.Square));
 
         loop.Step(new MeterReading(meter, 0.5));
         Assert.True(output.LastState.IsPressed(PadButton.Square));

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using DilemmaDesktop.NativeRuntime.Controller;
 using DilemmaDesktop.Services;
 using DilemmaRemotePlayHost;
 using Xunit;
@@ -110,9 +111,26 @@ public sealed class ServicesTests : UserFolderTest
             Assert.True(service.IsConnected);
             Assert.Equal((3840, 48000, 2), await audio.Task.WaitAsync(TimeSpan.FromSeconds(10)));
 
+            // A microphone change is answered with what the host now holds.
+            var mic = await service.UpdateAudioSettingsAsync(false, null, true, new AudioDeviceInfo("mic-2", "Mic 2"));
+            Assert.True(mic.GetProperty("mic").GetBoolean());
+            Assert.Equal("mic-2", mic.GetProperty("mic_device").GetString());
+
+            // A state sent to the controller port reaches the console, seen once the session ends.
+            using var controllerPort = new RemotePlayControllerPort(29743);
+            controllerPort.Send(new ControllerState(PadButton.Cross, 0f, 0f, 0.5f, -1f, 0f, 1f));
+
             await service.DisconnectAsync();
             Assert.False(service.IsConnected);
             Assert.Equal("Disconnected", service.ConnectionStatus);
+            using (var hostState = JsonDocument.Parse(File.ReadAllText(Path.Combine(UserFolder, "RemotePlayHost", "host_state.json"))))
+            {
+                var held = hostState.RootElement.GetProperty("console");
+                Assert.Equal(1, held.GetProperty("pad_states").GetInt32());
+                Assert.Equal((uint)PadButton.Cross, held.GetProperty("pad").GetProperty("buttons").GetUInt32());
+                Assert.Equal(0.5, held.GetProperty("pad").GetProperty("rx").GetDouble());
+                Assert.Equal(-1.0, held.GetProperty("pad").GetProperty("ry").GetDouble());
+            }
 
             // What was learned survives a restart of the program.
             await service.StopHostAsync();

@@ -251,11 +251,14 @@ public sealed class RemotePlayService
         SessionEnded("Disconnected");
     }
 
-    /// <summary>Sound plays here, so only the microphone goes to the host.</summary>
-    public async Task UpdateAudioSettingsAsync(bool soundEnabled, AudioDeviceInfo? soundDevice, bool micEnabled, AudioDeviceInfo? micDevice)
+    /// <summary>
+    /// Sound plays here, so only the microphone goes to the host; the host answers with the
+    /// microphone settings it now holds.
+    /// </summary>
+    public async Task<JsonElement> UpdateAudioSettingsAsync(bool soundEnabled, AudioDeviceInfo? soundDevice, bool micEnabled, AudioDeviceInfo? micDevice)
     {
         SetPlayback(soundEnabled, soundDevice);
-        await RequestAsync(new() { ["cmd"] = "audio_settings", ["mic"] = micEnabled, ["mic_device"] = micDevice?.Id ?? "default" });
+        return await RequestAsync(new() { ["cmd"] = "audio_settings", ["mic"] = micEnabled, ["mic_device"] = micDevice?.Id ?? "default" });
     }
 
     private static string HostPath(string projectRoot) => Path.Combine(projectRoot, HostFolder, HostFile);
@@ -332,8 +335,8 @@ public sealed class RemotePlayService
         {
             _writer = null;
             SessionEnded(_connected ? "Connection lost: the Remote Play host stopped" : "Disconnected");
+            _pending?.TrySetException(new IOException("The Remote Play host closed the connection."));
         }
-        _pending?.TrySetException(new IOException("The Remote Play host closed the connection."));
     }
 
     private void OnAudio(byte[] pcm, int rate, int channels)

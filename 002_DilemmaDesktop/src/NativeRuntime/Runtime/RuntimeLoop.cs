@@ -278,7 +278,7 @@ internal sealed class RuntimeLoop : IDisposable
         void Process(Mat frame)
         {
             var settings = _settings;
-            var reading = MeterDetector.Read(frame, settings.Text("meter_color"), settings.Text("cc_profile"), settings.Text("meter_type"));
+            var reading = MeterDetector.Read(frame, settings.Text("meter_color"), settings.Text("cc_profile"), settings.Text("meter_type"), settings.Text("meter_position"));
             Interlocked.Increment(ref _framesCaptured);
             if (reading.Box.Found)
                 Interlocked.Increment(ref _framesDetected);
