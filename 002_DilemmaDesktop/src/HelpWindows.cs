@@ -20,16 +20,42 @@ public abstract class HelpWindow : Window
         SetResourceReference(ForegroundProperty, "TextBrush");
 
         var body = new StackPanel { Margin = new Thickness(20, 16, 20, 8) };
-        body.Children.Add(new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) });
+        body.Children.Add(new TextBlock
+        {
+            Text = title,
+            FontSize = 16,
+            FontWeight = FontWeights.SemiBold,
+            Margin = new Thickness(0, 0, 0, 8)
+        });
         foreach (var (heading, text) in sections)
         {
-            var label = new TextBlock { Text = heading, FontSize = 12.5, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 3) };
+            var label = new TextBlock
+            {
+                Text = heading,
+                FontSize = 12.5,
+                FontWeight = FontWeights.SemiBold,
+                Margin = new Thickness(0, 10, 0, 3)
+            };
             label.SetResourceReference(TextBlock.ForegroundProperty, "AccentBrush");
             body.Children.Add(label);
-            body.Children.Add(new TextBlock { Text = text, FontSize = 12, TextWrapping = TextWrapping.Wrap });
+            body.Children.Add(new TextBlock
+            {
+                Text = text,
+                FontSize = 12,
+                TextWrapping = TextWrapping.Wrap
+            });
         }
 
-        var close = new Button { Content = "Close", MinWidth = 84, Padding = new Thickness(12, 4, 12, 4), IsCancel = true, IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(20, 8, 20, 14) };
+        var close = new Button
+        {
+            Content = "Close",
+            MinWidth = 84,
+            Padding = new Thickness(12, 4, 12, 4),
+            IsCancel = true,
+            IsDefault = true,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(20, 8, 20, 14)
+        };
         close.Click += (_, _) => Close();
         var root = new DockPanel();
         DockPanel.SetDock(close, Dock.Bottom);
@@ -76,7 +102,7 @@ public sealed class RemotePlayHelpWindow : HelpWindow
         ("6. Connect and launch",
             "Press Connect, then Launch. Launch also connects by itself if the session is not open yet. Disconnect ends the session. Registration and account changes are locked while connected."),
         ("Xbox",
-            "Xbox Remote Play is shown for the final layout but stays disabled until it can be tested on Xbox hardware."))
+            "Xbox Remote Play is shown for the final layout but stays disabled."))
     {
     }
 }

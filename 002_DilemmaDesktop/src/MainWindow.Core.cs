@@ -163,9 +163,13 @@ public partial class MainWindow
         _settingsTimer = new DispatcherTimer(TimeSpan.FromSeconds(2), DispatcherPriority.Background, async (_, _) =>
         {
             if (_authenticated)
+            {
                 await RefreshLiveSettingsAsync();
+            }
             else
+            {
                 await OpenSessionAsync();
+            }
         }, Dispatcher);
         _logTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(250), DispatcherPriority.Background, (_, _) =>
         {
@@ -177,7 +181,9 @@ public partial class MainWindow
         {
             UpdateControllerVisualizer();
             if (!_runtimeRunning && !_runtimeActionInProgress)
+            {
                 _controllerVisualizerTimer?.Stop();
+            }
         }, Dispatcher);
 
         InitializeMediaUi();
@@ -333,20 +339,6 @@ public partial class MainWindow
         }
 
         BuildTitanSettingsUi();
-
-        // The Behavior combo switches the mode like the Timing mode buttons, so the same parts follow it.
-        if (_settingControls.GetValueOrDefault("controller_behavior_mode") is ComboBox behaviorCombo)
-        {
-            behaviorCombo.SelectionChanged += (_, _) =>
-            {
-                if (!_loading)
-                {
-                    UpdateTimingModeSelection();
-                    PopulateSettingsSectionList();
-                    UpdateControllerVisualizer();
-                }
-            };
-        }
 
         _globalControllerVisualizerToggle = new CheckBox
         {
@@ -627,8 +619,6 @@ public partial class MainWindow
 
     private void UpdateSyncerHeaderButton()
     {
-        // The syncer takes its mode when it starts, so the mode is locked while it runs.
-        SetEnabled("syncer_mode", !_syncerRunning);
         if (_syncerHeaderButton is null)
         {
             return;

@@ -24,11 +24,23 @@ public sealed class ThemedMessageWindow : Window
         SetResourceReference(ForegroundProperty, "TextBrush");
 
         var root = new StackPanel { Margin = new Thickness(18, 16, 18, 14) };
-        var heading = new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 10), TextWrapping = TextWrapping.Wrap };
+        var heading = new TextBlock
+        {
+            Text = title,
+            FontSize = 14,
+            FontWeight = FontWeights.SemiBold,
+            Margin = new Thickness(0, 0, 0, 10),
+            TextWrapping = TextWrapping.Wrap
+        };
         heading.SetResourceReference(TextBlock.ForegroundProperty, error ? "DangerBrush" : "TextBrush");
         root.Children.Add(heading);
 
-        var text = new TextBlock { Text = message, FontSize = 12, TextWrapping = TextWrapping.Wrap };
+        var text = new TextBlock
+        {
+            Text = message,
+            FontSize = 12,
+            TextWrapping = TextWrapping.Wrap
+        };
         root.Children.Add(new ScrollViewer
         {
             Content = text,
@@ -36,13 +48,31 @@ public sealed class ThemedMessageWindow : Window
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         });
 
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
-        var ok = new Button { Content = okText, MinWidth = 84, Padding = new Thickness(12, 4, 12, 4), IsDefault = true };
+        var buttons = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(0, 16, 0, 0)
+        };
+        var ok = new Button
+        {
+            Content = okText,
+            MinWidth = 84,
+            Padding = new Thickness(12, 4, 12, 4),
+            IsDefault = true
+        };
         ok.Click += (_, _) => DialogResult = true;
         buttons.Children.Add(ok);
         if (cancelText is not null)
         {
-            var cancel = new Button { Content = cancelText, MinWidth = 84, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(8, 0, 0, 0), IsCancel = true };
+            var cancel = new Button
+            {
+                Content = cancelText,
+                MinWidth = 84,
+                Padding = new Thickness(12, 4, 12, 4),
+                Margin = new Thickness(8, 0, 0, 0),
+                IsCancel = true
+            };
             buttons.Children.Add(cancel);
         }
         root.Children.Add(buttons);

@@ -165,8 +165,6 @@ public sealed class NativeRuntimeApi : IDisposable
                 _loop.Dispose();
                 _loop = null;
                 SetHiding(false);
-                // A workout runs only inside the runtime, so stopping ends it.
-                _settings.Save(new Dictionary<string, object?> { ["workout_active"] = "none" });
                 Log("Stopped.");
             }
             return StatusDocument();

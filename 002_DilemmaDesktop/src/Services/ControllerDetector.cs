@@ -12,7 +12,10 @@ public static class ControllerDetector
     {
         var names = new List<string>();
         if (!OperatingSystem.IsWindows())
+        {
             return names;
+        }
+
         try
         {
             if (Native.SDL_InitSubSystem(Native.SDL_INIT_GAMECONTROLLER) == 0)
@@ -20,7 +23,9 @@ public static class ControllerDetector
                 for (var i = 0; i < Native.SDL_NumJoysticks(); i++)
                 {
                     if (Native.SDL_IsGameController(i) != 0)
+                    {
                         names.Add(Marshal.PtrToStringUTF8(Native.SDL_GameControllerNameForIndex(i)) ?? "Game Controller");
+                    }
                 }
                 return names;
             }
@@ -33,7 +38,9 @@ public static class ControllerDetector
         {
             var state = new byte[16];
             if (Native.XInputGetState(slot, state) == 0)
+            {
                 names.Add($"Xbox Controller (XInput slot {slot})");
+            }
         }
         return names;
     });

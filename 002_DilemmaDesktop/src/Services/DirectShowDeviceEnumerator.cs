@@ -17,12 +17,18 @@ public static class DirectShowDeviceEnumerator
     {
         var devices = new List<CaptureDevice>();
         if (!OperatingSystem.IsWindows())
+        {
             return devices;
+        }
+
         var enumerator = (ICreateDevEnum)Activator.CreateInstance(Type.GetTypeFromCLSID(SystemDeviceEnum)!)!;
         var category = VideoInputDeviceCategory;
         // S_FALSE (1) with no enumerator means the category is empty.
         if (enumerator.CreateClassEnumerator(ref category, out var monikers, 0) != 0 || monikers is null)
+        {
             return devices;
+        }
+
         var one = new IMoniker[1];
         while (monikers.Next(1, one, IntPtr.Zero) == 0)
         {
@@ -32,7 +38,9 @@ public static class DirectShowDeviceEnumerator
                 var bagId = typeof(IPropertyBag).GUID;
                 one[0].BindToStorage(null!, null, ref bagId, out var bagObject);
                 if (((IPropertyBag)bagObject).Read("FriendlyName", out var value, IntPtr.Zero) == 0 && value is string friendly)
+                {
                     name = friendly;
+                }
             }
             catch (COMException)
             {

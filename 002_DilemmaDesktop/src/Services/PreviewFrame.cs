@@ -38,6 +38,8 @@ public sealed class PreviewFrame : IDisposable
     public void Dispose()
     {
         if (Interlocked.Exchange(ref _disposed, 1) == 0)
+        {
             ArrayPool<byte>.Shared.Return(Buffer);
+        }
     }
 }

@@ -87,11 +87,16 @@ public sealed class RemotePlayService
     {
         _projectRoot = projectRoot;
         if (_host is { HasExited: false } && _client is { Connected: true })
+        {
             return;
+        }
+
         await StopHostAsync();
         string path = HostPath(projectRoot);
         if (!File.Exists(path))
+        {
             throw new FileNotFoundException("The Remote Play host is not installed: " + path, path);
+        }
 
         var start = new ProcessStartInfo { FileName = path, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
         start.ArgumentList.Add("--data");
@@ -105,7 +110,9 @@ public sealed class RemotePlayService
             while (await host.StandardOutput.ReadLineAsync() is { } line)
             {
                 if (line.StartsWith("LISTENING ", StringComparison.Ordinal) && int.TryParse(line[10..], out int listening))
+                {
                     ready.TrySetResult(listening);
+                }
             }
             ready.TrySetException(new InvalidOperationException("The Remote Play host exited while starting."));
         });
@@ -145,7 +152,9 @@ public sealed class RemotePlayService
             try
             {
                 if (!host.WaitForExit(3000))
+                {
                     host.Kill(true);
+                }
             }
             catch
             {
@@ -192,7 +201,10 @@ public sealed class RemotePlayService
         foreach (var console in _state.Consoles)
             SetRegistered(console, accountId, false);
         if (_state.SelectedAccountId == accountId)
+        {
             _state.SelectedAccountId = string.Empty;
+        }
+
         SaveState();
     }
 
@@ -247,7 +259,10 @@ public sealed class RemotePlayService
     public async Task DisconnectAsync()
     {
         if (_connected && _client is { Connected: true })
+        {
             await RequestAsync(new() { ["cmd"] = "disconnect" });
+        }
+
         SessionEnded("Disconnected");
     }
 
@@ -298,7 +313,10 @@ public sealed class RemotePlayService
                 writer.WriteLine(JsonSerializer.Serialize(request));
             var response = await pending.Task.WaitAsync(timeout ?? TimeSpan.FromSeconds(20));
             if (!response.GetProperty("ok").GetBoolean())
+            {
                 throw new InvalidOperationException(response.TryGetProperty("error", out var error) ? error.GetString() : "The Remote Play host refused the request.");
+            }
+
             return response;
         }
         finally
@@ -322,9 +340,13 @@ public sealed class RemotePlayService
                     continue;
                 }
                 if (kind.GetString() == "audio")
+                {
                     OnAudio(Convert.FromBase64String(message.GetProperty("pcm").GetString() ?? string.Empty), message.GetProperty("rate").GetInt32(), message.GetProperty("channels").GetInt32());
+                }
                 else if (kind.GetString() == "session_closed")
+                {
                     SessionEnded("Connection closed: " + message.GetProperty("reason").GetString());
+                }
             }
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or SocketException or JsonException)
@@ -344,7 +366,10 @@ public sealed class RemotePlayService
         long timestamp = Stopwatch.GetTimestamp();
         RemotePlayPcmBus.Publish(pcm, timestamp, rate, channels);
         if (!_soundEnabled || _playerFailed)
+        {
             return;
+        }
+
         try
         {
             if (_player == null)
@@ -374,7 +399,10 @@ public sealed class RemotePlayService
     {
         string id = device?.Id ?? "default";
         if (!enabled || id != _soundDeviceId)
+        {
             StopPlayer();
+        }
+
         _soundDeviceId = id;
         _soundEnabled = enabled;
         _playerFailed = false;
@@ -427,7 +455,10 @@ public sealed class RemotePlayService
     {
         console.RegisteredAccountIds.RemoveAll(id => string.Equals(id, accountId, StringComparison.OrdinalIgnoreCase));
         if (string.Equals(console.RegisteredAccountId, accountId, StringComparison.OrdinalIgnoreCase))
+        {
             console.RegisteredAccountId = string.Empty;
+        }
+
         if (registered)
         {
             console.RegisteredAccountIds.Add(accountId);

@@ -22,7 +22,10 @@ public sealed class RuntimeLogTail
     public string ReadNew()
     {
         if (!File.Exists(_path))
+        {
             return string.Empty;
+        }
+
         using var stream = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         if (stream.Length < _position)
         {

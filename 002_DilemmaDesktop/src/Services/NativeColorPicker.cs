@@ -43,7 +43,9 @@ public static class NativeColorPicker
         try
         {
             if (System.Windows.Media.ColorConverter.ConvertFromString(current ?? string.Empty) is System.Windows.Media.Color parsed)
+            {
                 start = parsed;
+            }
         }
         catch
         {
@@ -64,7 +66,9 @@ public static class NativeColorPicker
                 Flags = CC_RGBINIT | CC_FULLOPEN
             };
             if (!ChooseColor(ref info))
+            {
                 return null;
+            }
 
             Marshal.Copy(custom, CustomColors, 0, CustomColors.Length);
             var rgb = info.rgbResult;
