@@ -167,6 +167,11 @@ public partial class MainWindow
                 await _remotePlay.DisconnectAsync();
                 AppendUiLog("Remote Play disconnected.");
             }
+            catch (Exception ex)
+            {
+                ThemedMessageWindow.ShowError(this, "Remote Play", ex.Message);
+                AppendUiLog("Remote Play disconnect failed: " + ex.Message);
+            }
             finally
             {
                 _remotePlayUiBusy = false;

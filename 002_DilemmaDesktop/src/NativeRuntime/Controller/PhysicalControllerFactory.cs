@@ -97,9 +97,9 @@ public sealed class ReconnectingPhysicalController : IPhysicalController
 
     public ControllerState Read()
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
         lock (_gate)
         {
+            ObjectDisposedException.ThrowIf(_disposed, this);
             if (_inner is not null)
             {
                 try
@@ -136,9 +136,9 @@ public sealed class ReconnectingPhysicalController : IPhysicalController
     /// </summary>
     public void Restart()
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
         lock (_gate)
         {
+            ObjectDisposedException.ThrowIf(_disposed, this);
             RememberAndDisposeInner();
             _nextRetryTicks = 0;
             TryOpenInner();
