@@ -152,8 +152,7 @@ public partial class MainWindow
         }
 
         // Clicking the mode that is already active returns here, so no save or refresh happens.
-        var currentHumanized = IsHumanizedModeActive();
-        var currentMode = currentHumanized ? "constrained" : "legacy";
+        var currentMode = IsHumanizedModeActive() ? "constrained" : "legacy";
         if (string.Equals(currentMode, mode, StringComparison.Ordinal))
         {
             return;
@@ -364,8 +363,8 @@ public partial class MainWindow
 
     private FrameworkElement CreateWorkoutOptionsPanel()
     {
-        // The button map is cleared so a rebuilt panel holds only the new buttons. Because line
-        // 351 assigns by indexer, a repeated id in SupportedWorkouts keeps only its last button.
+        // The button map is cleared so a rebuilt panel holds only the new buttons. Because the loop
+        // below assigns by indexer, a repeated id in SupportedWorkouts keeps only its last button.
         _workoutButtons.Clear();
         var panel = new StackPanel { Margin = new Thickness(0, 3, 0, 0) };
 

@@ -22,8 +22,8 @@ public partial class MainWindow
     private const string WorkoutsSection = "Workouts";
 
     /// <summary>
-    /// The workouts that workout_active can name; "none" runs none. The first commit names no
-    /// workout, so none is listed.
+    /// The workouts that workout_active can name; "none" runs none. No workout is defined yet, so
+    /// none is listed.
     /// </summary>
     private static readonly (string Id, string Label)[] SupportedWorkouts = [];
 

@@ -627,23 +627,23 @@ public partial class MainWindow
         System.Text.Json.JsonElement marc,
         bool legacyActive,
         bool marcActive,
-        bool legacyError,
-        bool marcError,
-        bool workerError)
+        bool legacyErrored,
+        bool marcErrored,
+        bool workerErrored)
     {
         var currentErrors = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // First pass: each part flagged as errored adds its detail text, or a generic "reported an
         // error." line when it gives none.
-        if (workerError)
+        if (workerErrored)
         {
             AddSyncerError(currentErrors, "Syncer", root, requireDetail: false);
         }
-        if (legacyActive && legacyError)
+        if (legacyActive && legacyErrored)
         {
             AddSyncerError(currentErrors, "Dynamic", legacy, requireDetail: false);
         }
-        if (marcActive && marcError)
+        if (marcActive && marcErrored)
         {
             AddSyncerError(currentErrors, "Auto Delay (2K27)", marc, requireDetail: false);
         }
@@ -744,9 +744,9 @@ public partial class MainWindow
         return NormalizeSyncerMode(mode) == "marc" ? "Auto Delay (2K27)" : "Dynamic";
     }
 
-    private static string SyncerMsText(System.Text.Json.JsonElement root, string key)
+    private static string SyncerMsText(System.Text.Json.JsonElement section, string key)
     {
-        if (root.ValueKind != System.Text.Json.JsonValueKind.Object || !root.TryGetProperty(key, out var value))
+        if (section.ValueKind != System.Text.Json.JsonValueKind.Object || !section.TryGetProperty(key, out var value))
         {
             return "— ms";
         }

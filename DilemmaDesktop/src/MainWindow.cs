@@ -233,8 +233,7 @@ public partial class MainWindow
             {
                 // Only the newest frame is kept. A frame the UI has not consumed yet is replaced
                 // and disposed, so a slow UI drops frames instead of queueing them.
-                var old = Interlocked.Exchange(ref _latestPreviewFrame, frame);
-                old?.Dispose();
+                Interlocked.Exchange(ref _latestPreviewFrame, frame)?.Dispose();
                 QueuePreviewUiPump();
             }
 
@@ -299,8 +298,7 @@ public partial class MainWindow
         try { cts?.Dispose(); } catch { }
         // A frame the worker published before stopping is disposed here. The pump flag is reset so
         // a later worker can queue again.
-        var leftover = Interlocked.Exchange(ref _latestPreviewFrame, null);
-        leftover?.Dispose();
+        Interlocked.Exchange(ref _latestPreviewFrame, null)?.Dispose();
         Interlocked.Exchange(ref _previewUiPumpQueued, 0);
     }
 

@@ -397,16 +397,16 @@ public partial class MainWindow : Window
                 if (string.Equals(definition.Key, "syncer_mode", StringComparison.OrdinalIgnoreCase))
                 {
                     combo.Width = 188;
-                    var syncerCombo = new StackPanel
+                    var syncerComboPanel = new StackPanel
                     {
                         Orientation = System.Windows.Controls.Orientation.Horizontal,
                         VerticalAlignment = System.Windows.VerticalAlignment.Center
                     };
                     var syncerInfo = CreateTooltipInfoBadge("Auto Delay (2K27) was previously called MARC Syncer.\nDynamic was previously called Legacy Syncer.");
                     syncerInfo.Margin = new Thickness(0, 0, 6, 0);
-                    syncerCombo.Children.Add(syncerInfo);
-                    syncerCombo.Children.Add(combo);
-                    control = syncerCombo;
+                    syncerComboPanel.Children.Add(syncerInfo);
+                    syncerComboPanel.Children.Add(combo);
+                    control = syncerComboPanel;
                 }
                 break;
 
@@ -969,18 +969,18 @@ public partial class MainWindow : Window
                         text,
                         System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture,
-                        out var n))
+                        out var parsed))
                 {
                     // Number values always become int, so 2.6 gives 3. Slider values become int
                     // only when the step is at least 1 and the value is whole. With step 0.5, "3"
                     // stays 3.0.
                     if (definition.Kind == SettingKind.Number
-                        || (definition.Step >= 1 && Math.Abs(n - Math.Round(n)) < 1e-7))
+                        || (definition.Step >= 1 && Math.Abs(parsed - Math.Round(parsed)) < 1e-7))
                     {
-                        return (int)Math.Round(n);
+                        return (int)Math.Round(parsed);
                     }
 
-                    return n;
+                    return parsed;
                 }
 
                 // Unparseable numeric text is passed through as a string.
@@ -1152,7 +1152,7 @@ public partial class MainWindow : Window
             }
 
             if (fresh.TryGetValue("controller_hiding", out var hidingValue)
-                && (force || !_suppressRemoteUntil.TryGetValue("controller_hiding", out var suppressHiding) || suppressHiding <= DateTime.UtcNow))
+                && (force || !_suppressRemoteUntil.TryGetValue("controller_hiding", out var hidingSuppressUntil) || hidingSuppressUntil <= DateTime.UtcNow))
             {
                 ControllerHidingToggle.IsChecked = AsBool(hidingValue);
             }
@@ -1280,12 +1280,11 @@ public partial class MainWindow : Window
                 {
                     // A missing or non-numeric value falls back to the slider minimum, and the
                     // result is clamped into range.
-                    var displayValue = AsDouble(value, slider.Minimum);
-                    var v = Math.Clamp(displayValue, slider.Minimum, slider.Maximum);
-                    slider.Value = v;
+                    var sliderValue = Math.Clamp(AsDouble(value, slider.Minimum), slider.Minimum, slider.Maximum);
+                    slider.Value = sliderValue;
                     if (_sliderBoxes.TryGetValue(definition.Key, out var box))
                     {
-                        box.Text = FormatSliderDisplay(definition.Key, v, definition.Step);
+                        box.Text = FormatSliderDisplay(definition.Key, sliderValue, definition.Step);
                     }
                 }
                 break;
