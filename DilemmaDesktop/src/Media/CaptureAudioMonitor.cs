@@ -117,19 +117,19 @@ internal sealed class CaptureAudioMonitor : IDisposable
     /// </summary>
     private static byte[]? ToPcm16Stereo(byte[] data, int length, WaveFormat format)
     {
-        int bytes = format.BitsPerSample / 8, channels = format.Channels, keep = Math.Min(2, channels);
+        int bytesPerSample = format.BitsPerSample / 8, channels = format.Channels, keep = Math.Min(2, channels);
         bool isFloat = format.Encoding == WaveFormatEncoding.IeeeFloat
             || (format is WaveFormatExtensible extensible && extensible.SubFormat == AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT);
-        if (bytes is not (2 or 3 or 4) || channels < 1)
+        if (bytesPerSample is not (2 or 3 or 4) || channels < 1)
             return null;
-        int frames = length / (bytes * channels);
+        int frames = length / (bytesPerSample * channels);
         var pcm = new byte[frames * keep * 2];
         for (int frame = 0; frame < frames; frame++)
         {
             for (int channel = 0; channel < keep; channel++)
             {
-                int at = (frame * channels + channel) * bytes;
-                short sample = bytes switch
+                int at = (frame * channels + channel) * bytesPerSample;
+                short sample = bytesPerSample switch
                 {
                     2 => BitConverter.ToInt16(data, at),
                     3 => (short)((data[at + 1]) | (data[at + 2] << 8)),

@@ -38,14 +38,14 @@ internal sealed class RollingClipRecorder : IDisposable
                 double source=Math.Min(sourceFrames-1.0,i*(double)sampleRate/AudioSampleRate);
                 // The last frame interpolates against itself.
                 int a=(int)source,b=Math.Min(sourceFrames-1,a+1);double fraction=source-a;
-                for(int channel=0;channel<2;channel++)
+                for(int channel=0;channel<AudioChannels;channel++)
                 {
                     // Mono input is duplicated to both output channels.
                     int sourceChannel=channels==1?0:channel;
                     short sampleA=BitConverter.ToInt16(pcm16,(a*channels+sourceChannel)*2);
                     short sampleB=BitConverter.ToInt16(pcm16,(b*channels+sourceChannel)*2);
                     short sample=(short)Math.Clamp((int)Math.Round(sampleA+(sampleB-sampleA)*fraction),short.MinValue,short.MaxValue);
-                    int position=(i*2+channel)*2;payload[position]=(byte)sample;payload[position+1]=(byte)((ushort)sample>>8);
+                    int position=(i*AudioChannels+channel)*2;payload[position]=(byte)sample;payload[position+1]=(byte)((ushort)sample>>8);
                 }
             }
         }
@@ -220,7 +220,7 @@ internal sealed class RollingClipRecorder : IDisposable
             // Covers the video span plus one frame period. A 10 s span at 30 fps gives 480,000 +
             // 1,600 = 481,600 frames.
             int clipFrames=(int)Math.Ceiling((sources[^1].Ticks-sources[0].Ticks)*AudioSampleRate/(double)Stopwatch.Frequency)+AudioSampleRate/fps;
-            var mix=new short[clipFrames*2];
+            var mix=new short[clipFrames*AudioChannels];
             foreach(IndexedPacket packet in audioPackets)
             {
                 byte[] payload=ReadBytes(packet);int available=payload.Length/4;
@@ -231,7 +231,7 @@ internal sealed class RollingClipRecorder : IDisposable
                 int frame=Math.Max(0,-offset),end=Math.Min(available,clipFrames-offset),source=frame;
                 for(;frame<end;frame++,source++)
                 {
-                    int output=(offset+frame)*2,input=source*4;
+                    int output=(offset+frame)*AudioChannels,input=source*4;
                     short left=(short)(payload[input]|payload[input+1]<<8),right=(short)(payload[input+2]|payload[input+3]<<8);
                     // Capture and desktop streams are summed and saturated rather than wrapped.
                     mix[output]=(short)Math.Clamp(mix[output]+left,short.MinValue,short.MaxValue);
@@ -244,9 +244,8 @@ internal sealed class RollingClipRecorder : IDisposable
             for(int sample=0;sample<clipFrames;sample+=chunkFrames)
             {
                 int byteOffset=sample*AudioChannels*2,byteCount=Math.Min(chunkFrames,clipFrames-sample)*AudioChannels*2;
-                int localOffset=byteOffset,localCount=byteCount;
                 long ticks=sources[0].Ticks+(long)Math.Round(sample*(double)Stopwatch.Frequency/AudioSampleRate);
-                events.Add((ticks,2,()=>{byte[] chunk=new byte[localCount];Buffer.BlockCopy(mixedPcm,localOffset,chunk,0,localCount);return chunk;}));
+                events.Add((ticks,2,()=>{byte[] chunk=new byte[byteCount];Buffer.BlockCopy(mixedPcm,byteOffset,chunk,0,byteCount);return chunk;}));
             }
         }
         events.Sort((x,y)=>x.Ticks.CompareTo(y.Ticks));
@@ -254,12 +253,11 @@ internal sealed class RollingClipRecorder : IDisposable
         // The intermediate lives in the temp folder but is not a .chunk file, so scans and cleanup
         // ignore it.
         string destination=Path.Combine(folder,baseName+".mp4");string intermediate=Path.Combine(_tempFolder,baseName+".avi");
-        int channels=AudioChannels,sampleRate=AudioSampleRate;
         try
         {
             // The frames and audioBytes counts must equal the video events and the summed audio
             // chunk sizes passed alongside them.
-            await Task.Run(()=>MjpegAviMuxer.Write(intermediate,firstVideo.Width,firstVideo.Height,fps,channels,sampleRate,frames,audioBytes,events.Select(p=>(p.Kind,p.Payload))));
+            await Task.Run(()=>MjpegAviMuxer.Write(intermediate,firstVideo.Width,firstVideo.Height,fps,AudioChannels,AudioSampleRate,frames,audioBytes,events.Select(p=>(p.Kind,p.Payload))));
             if(!File.Exists(intermediate)||new FileInfo(intermediate).Length==0)throw new IOException("The clip buffer produced an empty intermediate video file.");
             await EncodeMp4Async(intermediate,destination,fps);
             return(destination,frames,audioBytes>0);
@@ -283,7 +281,7 @@ internal sealed class RollingClipRecorder : IDisposable
         throw new FileNotFoundException("FFmpeg not found. The installer should provide Tools\\ffmpeg.exe beside Dilemma.exe. Reinstall a build containing the FFmpeg payload.");
     }
     private static async Task EncodeMp4Async(string source,string destination,int fps)
-    {using var process=new Process();process.StartInfo=new ProcessStartInfo{FileName=FindFfmpeg(),UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=false};foreach(string a in new[]{"-hide_banner","-nostdin","-loglevel","error","-y","-i",source,"-map","0:v:0","-map","0:a:0?","-c:v","libx264","-preset","veryfast","-crf","21","-pix_fmt","yuv420p","-r",fps.ToString(System.Globalization.CultureInfo.InvariantCulture),"-c:a","aac","-b:a","160k","-movflags","+faststart",destination})process.StartInfo.ArgumentList.Add(a);try{if(!process.Start())throw new InvalidOperationException("FFmpeg process did not start.");}catch(Exception ex){throw new IOException("Could not launch FFmpeg at '"+process.StartInfo.FileName+"': "+ex.Message,ex);}
+    {using var process=new Process();process.StartInfo=new ProcessStartInfo{FileName=FindFfmpeg(),UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=false};foreach(string argument in new[]{"-hide_banner","-nostdin","-loglevel","error","-y","-i",source,"-map","0:v:0","-map","0:a:0?","-c:v","libx264","-preset","veryfast","-crf","21","-pix_fmt","yuv420p","-r",fps.ToString(System.Globalization.CultureInfo.InvariantCulture),"-c:a","aac","-b:a","160k","-movflags","+faststart",destination})process.StartInfo.ArgumentList.Add(argument);try{if(!process.Start())throw new InvalidOperationException("FFmpeg process did not start.");}catch(Exception ex){throw new IOException("Could not launch FFmpeg at '"+process.StartInfo.FileName+"': "+ex.Message,ex);}
         // Stderr is drained concurrently so a full pipe cannot stall the process before exit.
         Task<string> errors=process.StandardError.ReadToEndAsync();await process.WaitForExitAsync().ConfigureAwait(false);string error=await errors.ConfigureAwait(false);
         if(process.ExitCode!=0||!File.Exists(destination)||new FileInfo(destination).Length==0){string reason=string.IsNullOrWhiteSpace(error)?$"FFmpeg exited with code {process.ExitCode}.":error.Trim();throw new IOException("MP4 export failed using '"+process.StartInfo.FileName+"': "+(reason.Length>900?reason[..900]:reason));}
