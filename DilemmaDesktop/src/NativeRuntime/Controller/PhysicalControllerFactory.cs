@@ -263,34 +263,34 @@ public sealed class XInputPhysicalController : IPhysicalController
         IsConnected = status == 0;
         if (!IsConnected)
             throw new InvalidOperationException($"Xbox controller disconnected from XInput slot {_userIndex}.");
-        var g = _state.Gamepad;
+        var gamepad = _state.Gamepad;
         var buttons = PadButton.None;
         // XInput flags: A/B/X/Y (0x1000–0x8000) become Cross/Circle/Square/Triangle, and
         // Start/Back become Options/Share. Bits 0x0400 and 0x0800 are not mapped.
-        Add(ref buttons, g.Buttons, 0x0001, PadButton.DpadUp);
-        Add(ref buttons, g.Buttons, 0x0002, PadButton.DpadDown);
-        Add(ref buttons, g.Buttons, 0x0004, PadButton.DpadLeft);
-        Add(ref buttons, g.Buttons, 0x0008, PadButton.DpadRight);
-        Add(ref buttons, g.Buttons, 0x0010, PadButton.Options);
-        Add(ref buttons, g.Buttons, 0x0020, PadButton.Share);
-        Add(ref buttons, g.Buttons, 0x0040, PadButton.L3);
-        Add(ref buttons, g.Buttons, 0x0080, PadButton.R3);
-        Add(ref buttons, g.Buttons, 0x0100, PadButton.L1);
-        Add(ref buttons, g.Buttons, 0x0200, PadButton.R1);
-        Add(ref buttons, g.Buttons, 0x1000, PadButton.Cross);
-        Add(ref buttons, g.Buttons, 0x2000, PadButton.Circle);
-        Add(ref buttons, g.Buttons, 0x4000, PadButton.Square);
-        Add(ref buttons, g.Buttons, 0x8000, PadButton.Triangle);
+        Add(ref buttons, gamepad.Buttons, 0x0001, PadButton.DpadUp);
+        Add(ref buttons, gamepad.Buttons, 0x0002, PadButton.DpadDown);
+        Add(ref buttons, gamepad.Buttons, 0x0004, PadButton.DpadLeft);
+        Add(ref buttons, gamepad.Buttons, 0x0008, PadButton.DpadRight);
+        Add(ref buttons, gamepad.Buttons, 0x0010, PadButton.Options);
+        Add(ref buttons, gamepad.Buttons, 0x0020, PadButton.Share);
+        Add(ref buttons, gamepad.Buttons, 0x0040, PadButton.L3);
+        Add(ref buttons, gamepad.Buttons, 0x0080, PadButton.R3);
+        Add(ref buttons, gamepad.Buttons, 0x0100, PadButton.L1);
+        Add(ref buttons, gamepad.Buttons, 0x0200, PadButton.R1);
+        Add(ref buttons, gamepad.Buttons, 0x1000, PadButton.Cross);
+        Add(ref buttons, gamepad.Buttons, 0x2000, PadButton.Circle);
+        Add(ref buttons, gamepad.Buttons, 0x4000, PadButton.Square);
+        Add(ref buttons, gamepad.Buttons, 0x8000, PadButton.Triangle);
         // XInput Y axes are already positive-up, so unlike SDL there is no negation. Triggers
         // scale 0–255 to 0–1 and get no dead zone.
         return new ControllerState(
             buttons,
-            Deadzone(Signed(g.ThumbLX)),
-            Deadzone(Signed(g.ThumbLY)),
-            Deadzone(Signed(g.ThumbRX)),
-            Deadzone(Signed(g.ThumbRY)),
-            g.LeftTrigger / 255f,
-            g.RightTrigger / 255f
+            Deadzone(Signed(gamepad.ThumbLX)),
+            Deadzone(Signed(gamepad.ThumbLY)),
+            Deadzone(Signed(gamepad.ThumbRX)),
+            Deadzone(Signed(gamepad.ThumbRY)),
+            gamepad.LeftTrigger / 255f,
+            gamepad.RightTrigger / 255f
         );
     }
 

@@ -116,7 +116,7 @@ public sealed class QuickStopManager
         // The delay is clamped to 1..500 ms, so 0 becomes 1 and 900 becomes 500.
         _delayMs = Math.Clamp(settings.QuickStopDelayMs, 1, 500);
         var isPressed = ActivationPressed(activation, input);
-        var activationExceedsVisibleGate = Math.Max(
+        var leftStickPastThreshold = Math.Max(
             Math.Abs(input.LX),
             Math.Abs(input.LY)) > LeftStickThreshold;
         // A button activation is blocked by reporting it through CurrentBlockedButton, not by
@@ -135,7 +135,7 @@ public sealed class QuickStopManager
         // Only the rising edge can start a sequence. Holding the button does not restart one.
         if (isPressed && !_activationWasPressed)
         {
-            if (activationExceedsVisibleGate)
+            if (leftStickPastThreshold)
             {
                 _activationEngaged = true;
                 _releaseCommitted = false;

@@ -62,8 +62,8 @@ public sealed class PreviewPublisher : IDisposable
                 return false;
             // Catch-up keeps the schedule on its grid: 2.5 intervals late gives 3 slots, so the
             // next slot is still in the future.
-            var skippedSlots = Math.Max(1, (now - _nextPublish) / interval + 1);
-            _nextPublish += skippedSlots * interval;
+            var slotsToAdvance = Math.Max(1, (now - _nextPublish) / interval + 1);
+            _nextPublish += slotsToAdvance * interval;
         }
 
         using var bgr = ConvertBgrIfNeeded(source);
@@ -107,7 +107,7 @@ public sealed class PreviewPublisher : IDisposable
         try
         {
             _view.SafeMemoryMappedViewHandle.AcquirePointer(ref pointer);
-            Buffer.MemoryCopy((void*)prepared.DataPointer, (void*)((IntPtr)pointer + (nint)_view.PointerOffset + HeaderSize), byteCount, byteCount);
+            Buffer.MemoryCopy(prepared.DataPointer, (void*)((IntPtr)pointer + (nint)_view.PointerOffset + HeaderSize), byteCount, byteCount);
         }
         finally
         {

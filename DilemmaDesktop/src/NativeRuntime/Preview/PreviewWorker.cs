@@ -77,8 +77,7 @@ public sealed class PreviewWorker : IDisposable
                         _rawPublisher.Configure(Volatile.Read(ref _maxFps), pending.MaxWidth);
                         _rawPublisher.Publish(pending.Frame, pending.ScriptFps);
                     }
-                    var barBox = pending.Box;
-                    if (barBox.Found)
+                    if (pending.Box.Found)
                     {
                         var barRenderOffset = pending.MeterPosition.Equals("head", StringComparison.OrdinalIgnoreCase) ? 160 : 240;
                         var shiftedBarBox = pending.Box with { Y = pending.Box.Y + barRenderOffset };

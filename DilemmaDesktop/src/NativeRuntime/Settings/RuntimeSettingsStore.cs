@@ -42,15 +42,15 @@ public sealed class RuntimeSettingsStore
     {
         lock (_gate)
         {
-            var build = ActiveBuild;
+            var buildNumber = ActiveBuild;
             var flat = new JsonObject();
             foreach (var definition in SettingCatalog.All.Where(d => IsBuildKey(d.Key)))
-                flat[definition.Key] = Build(build)[definition.Key]?.DeepClone() ?? JsonSerializer.SerializeToNode(definition.Default);
+                flat[definition.Key] = Build(buildNumber)[definition.Key]?.DeepClone() ?? JsonSerializer.SerializeToNode(definition.Default);
             foreach (var (key, value) in Global())
                 flat[key] = value?.DeepClone();
             foreach (var (key, value) in _syncer.Snapshot())
                 flat[key] = JsonSerializer.SerializeToNode(value);
-            flat["build_number"] = build;
+            flat["build_number"] = buildNumber;
             return flat;
         }
     }

@@ -42,9 +42,9 @@ internal sealed class SyncerWorker : IDisposable
     private double? _avgHoldMs;
     private string? _gameIp;
 
-    public SyncerWorker(SyncerSettingsStore settings, Action<string> log)
+    public SyncerWorker(SyncerSettingsStore settingsStore, Action<string> log)
     {
-        _settingsStore = settings;
+        _settingsStore = settingsStore;
         _log = log;
     }
 
@@ -182,7 +182,7 @@ internal sealed class SyncerWorker : IDisposable
                 _log("[SYNCER] receive failed: " + ex.Message);
                 return;
             }
-            Held? now = null;
+            Held? sendNow = null;
             lock (_gate)
             {
                 if (_handle != handle)
@@ -191,17 +191,17 @@ internal sealed class SyncerWorker : IDisposable
                     continue;
                 var packet = new Held(buffer.AsSpan(0, length).ToArray(), address, 0, false);
                 if (length < 20 || buffer[0] >> 4 != 4)
-                    now = packet;
+                    sendNow = packet;
                 else
                 {
                     var remote = new IPAddress(buffer.AsSpan(address.Outbound ? 16 : 12, 4)).ToString();
-                    now = address.Outbound ? Outbound(packet, length) : Inbound(packet, remote);
+                    sendNow = address.Outbound ? Outbound(packet, length) : Inbound(packet, remote);
                     _lastPacket = Stopwatch.GetTimestamp();
                     _gameIp = remote;
                 }
             }
-            if (now is not null)
-                Send(handle, now);
+            if (sendNow is not null)
+                Send(handle, sendNow);
         }
     }
 
