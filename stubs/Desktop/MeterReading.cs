@@ -53,8 +53,8 @@ public static partial class MeterDetector
         using var region = new Mat(frame, new Rect(0, top, frame.Cols, frame.Rows - top));
         using var mask = new Mat();
         var tolerance = string.Equals(profile, "wide", StringComparison.OrdinalIgnoreCase) ? 70 : 40;
-        var c = Centre(color);
-        Cv2.InRange(region, new Scalar(c.Val0 - tolerance, c.Val1 - tolerance, c.Val2 - tolerance), new Scalar(c.Val0 + tolerance, c.Val1 + tolerance, c.Val2 + tolerance), mask);
+        var centre = Centre(color);
+        Cv2.InRange(region, new Scalar(centre.Val0 - tolerance, centre.Val1 - tolerance, centre.Val2 - tolerance), new Scalar(centre.Val0 + tolerance, centre.Val1 + tolerance, centre.Val2 + tolerance), mask);
         using var labels = new Mat();
         using var stats = new Mat();
         using var centroids = new Mat();

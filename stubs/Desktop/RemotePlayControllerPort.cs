@@ -24,10 +24,10 @@ public sealed class RemotePlayControllerPort : IControllerOutput
 
     public void Send(in ControllerState state)
     {
-        var s = state.Clamp();
+        var clamped = state.Clamp();
         BinaryPrimitives.WriteInt32LittleEndian(_packet, ++_sequence);
-        BinaryPrimitives.WriteUInt32LittleEndian(_packet.AsSpan(4), (uint)s.Buttons);
-        var axes = new[] { s.LX, s.LY, s.RX, s.RY, s.L2, s.R2 };
+        BinaryPrimitives.WriteUInt32LittleEndian(_packet.AsSpan(4), (uint)clamped.Buttons);
+        var axes = new[] { clamped.LX, clamped.LY, clamped.RX, clamped.RY, clamped.L2, clamped.R2 };
         for (var i = 0; i < axes.Length; i++)
             BinaryPrimitives.WriteSingleLittleEndian(_packet.AsSpan(8 + i * 4), axes[i]);
         try

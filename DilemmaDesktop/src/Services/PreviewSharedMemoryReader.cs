@@ -46,7 +46,7 @@ public sealed class PreviewSharedMemoryReader : IDisposable
             int height = _view.ReadInt32(20);
             int stride = _view.ReadInt32(24);
             int length = _view.ReadInt32(28);
-            double timestamp = _view.ReadDouble(32);
+            double scriptFps = _view.ReadDouble(32);
             if (width <= 0 || height <= 0 || stride < width * 3 || length <= 0 || length > 8 * 1024 * 1024)
             {
                 return null;
@@ -64,7 +64,7 @@ public sealed class PreviewSharedMemoryReader : IDisposable
             }
 
             _lastSequence = seq2;
-            var frame = new PreviewFrame(rented, length, timestamp, seq2, width, height, stride);
+            var frame = new PreviewFrame(rented, length, scriptFps, seq2, width, height, stride);
             rented = null;
             return frame;
         }

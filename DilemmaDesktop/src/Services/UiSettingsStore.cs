@@ -145,7 +145,6 @@ public static class UiSettingsStore
         UiSettings settings,
         IReadOnlySet<string> savedThemeProperties)
     {
-        bool changed = false;
         Dictionary<string, string>? legacy = null;
         try
         {
@@ -164,8 +163,7 @@ public static class UiSettingsStore
 
         // The non-short-circuit | runs every TrySetIfMissing, so one successful migration does not
         // skip the rest.
-        return changed
-            | TrySetIfMissing(nameof(UiSettings.Accent), "dashboard_theme", v => settings.Accent = v)
+        return TrySetIfMissing(nameof(UiSettings.Accent), "dashboard_theme", v => settings.Accent = v)
             | TrySetIfMissing(nameof(UiSettings.Appearance), "dashboard_appearance", v => settings.Appearance = v)
             | TrySetIfMissing(nameof(UiSettings.CustomGradientColor1), "dashboard_gradient_color_1", v => settings.CustomGradientColor1 = v)
             | TrySetIfMissing(nameof(UiSettings.CustomGradientColor2), "dashboard_gradient_color_2", v => settings.CustomGradientColor2 = v)
